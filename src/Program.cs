@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Discord;
 using Discord.Commands;
+using Discord.Net.Rest;
 using Discord.WebSocket;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -29,7 +30,9 @@ namespace DiscordBot
                 GatewayIntents = GatewayIntents.Guilds
                     | GatewayIntents.GuildMembers
                     | GatewayIntents.GuildMessages
-                    | GatewayIntents.MessageContent
+                    | GatewayIntents.MessageContent,
+                MessageCacheSize = 100,
+                RestClientProvider = url => DefaultRestClientProvider.Instance(Environment.GetEnvironmentVariable("DISCORD_API_URL") ?? url)
             };
             _client = new DiscordSocketClient(config);
             _commands = new CommandService();
@@ -48,7 +51,7 @@ namespace DiscordBot
             LoadGuildChannelMappings();
             await RegisterCommandsAsync();
 
-            string token = "YOUR_BOT_TOKEN";
+            string token = Environment.GetEnvironmentVariable("DISCORD_TOKEN");
             if (string.IsNullOrEmpty(token))
             {
                 Console.WriteLine("Bot token is missing. Please set the DISCORD_TOKEN environment variable.");
@@ -305,7 +308,7 @@ namespace DiscordBot
                     }
                 }
 
-                [Command("verify")]
+                [Command("verify", RunMode = RunMode.Async)]
                 public async Task VerifyCommand()
                 {
                     var user = Context.User as IGuildUser;

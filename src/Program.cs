@@ -219,8 +219,6 @@ namespace DiscordBot
 
             private async Task UserLeftAsync(SocketGuild guild, SocketUser user)
             {
-                if (!(user is SocketGuildUser)) return; // Ensure it's a guild user
-
                 if (_guildChannelMappings.TryGetValue(guild.Id, out var channelMappings) && channelMappings.TryGetValue("goodbye", out var goodbyeChannelId))
                 {
                     var goodbyeChannel = guild.GetTextChannel(goodbyeChannelId);
@@ -255,7 +253,7 @@ namespace DiscordBot
                     _program = program;
                 }
 
-                [Command("clear")]
+                [Command("clear", RunMode = RunMode.Async)]
                 [RequireUserPermission(GuildPermission.ManageMessages)]
                 public async Task ClearAsync(int amount)
                 {
@@ -286,7 +284,7 @@ namespace DiscordBot
                     }
 
                     await channel.DeleteAsync();
-                    await ReplyAsync($"{channel.Name} has been deleted.");
+                    if (channel.Id != Context.Channel.Id) await ReplyAsync($"{channel.Name} has been deleted.");
                 }
 
                 [Command("close")]
@@ -317,11 +315,11 @@ namespace DiscordBot
                     if (role != null)
                     {
                         await user.AddRoleAsync(role);
-                        await ReplyAsync("You've been verified! 🎉");
+                        var reply = await ReplyAsync("You've been verified! 🎉");
 
                         // Delete the command message and the bot's reply after a delay
                         await Task.Delay(10000); // Wait for 10 seconds
-                        var messages = await Context.Channel.GetMessagesAsync(2).FlattenAsync(); // Fetch the last 2 messages
+                        var messages = new IMessage[] { Context.Message, reply }; // The command message and the bot's reply
                         await ((ITextChannel)Context.Channel).DeleteMessagesAsync(messages); // Delete the command message and the bot's reply
                     }
                     else

@@ -147,7 +147,7 @@ app.Map("/gateway", async context =>
     catch (Exception) { }
 });
 
-const string Usage = "usage: say <userId> <channelId> <text> | delete <channelId> <messageId> | join <userId> <username> | leave <userId> | nick <userId> <nickname>";
+const string Usage = "usage: say <userId> <channelId> <text> | delete <channelId> <messageId> | join <userId> <username> | leave <userId> <username> | nick <userId> <nickname>";
 new Thread(() =>
 {
     string line;
@@ -169,9 +169,9 @@ new Thread(() =>
                     Array("members").Add(member);
                     Dispatch("GUILD_MEMBER_ADD", member);
                     break;
-                case ("leave", 2) when member != null:
+                case ("leave", 3):
                     Array("members").Remove(member);
-                    Dispatch("GUILD_MEMBER_REMOVE", new JsonObject { ["user"] = member["user"].DeepClone() });
+                    Dispatch("GUILD_MEMBER_REMOVE", new JsonObject { ["user"] = new JsonObject { ["id"] = words[1], ["username"] = words[2] } });
                     break;
                 case ("nick", 3) when member != null:
                     member["nick"] = words[2];

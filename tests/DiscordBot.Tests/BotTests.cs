@@ -71,7 +71,8 @@ namespace DiscordBot.Tests
             MapChannel("1282371700113270002", "welcome");
             MapChannel("1282371700113270003", "goodbye");
             _bot.Type("join 1282400000000000009 newbie", Posted("1282371700113270002") + "Welcome to the server, <@1282400000000000009>!");
-            _bot.Type("leave 1282400000000000009", Posted("1282371700113270003") + "Goodbye, newbie. We hope to see you again!");
+            _bot.Type("leave 1282400000000000009 newbie", Posted("1282371700113270003") + "Goodbye, newbie. We hope to see you again!");
+            _bot.Type("leave 1282400000000000008 uncached", Posted("1282371700113270003") + "Goodbye, uncached.");
         }
 
         [Fact]
@@ -83,7 +84,8 @@ namespace DiscordBot.Tests
             var command = _bot.Say(Mod, General, "!clear 2");
             _bot.Wait(mark, $"POST /api/v10/channels/{General}/messages/bulk-delete", first, second, command);
             _bot.Wait(mark, Posted(General) + "2 messages deleted.");
-            _bot.Wait(mark, $"DELETE /api/v10/channels/{General}/messages/");
+            _bot.Type($"say {Plain} {General} !ping", Posted(General) + "Pong!\"");
+            _bot.Wait(_bot.Mark, $"DELETE /api/v10/channels/{General}/messages/");
             _bot.Type($"say {Plain} {General} !clear 1", Posted(General) + "Error: User requires guild permission ManageMessages.");
         }
 
@@ -111,7 +113,10 @@ namespace DiscordBot.Tests
             var command = _bot.Say(Plain, General, "!verify");
             _bot.Wait(mark, $"PUT /api/v10/guilds/1282020081903206522/members/{Plain}/roles/1282372221859270001");
             _bot.Wait(mark, Posted(General) + "You've been verified! 🎉");
-            Assert.DoesNotContain(before, _bot.Wait(mark, $"POST /api/v10/channels/{General}/messages/bulk-delete", command));
+            var after = _bot.Say(Mod, General, "after");
+            var line = _bot.Wait(mark, $"POST /api/v10/channels/{General}/messages/bulk-delete", command);
+            Assert.DoesNotContain(before, line);
+            Assert.DoesNotContain(after, line);
         }
 
         [Fact]

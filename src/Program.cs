@@ -232,15 +232,14 @@ namespace DiscordBot
             private async Task GuildMemberUpdatedAsync(Cacheable<SocketGuildUser, ulong> before, SocketGuildUser after)
             {
                 var beforeUser = before.HasValue ? before.Value : null;
-                var afterUser = after;
 
                 if (beforeUser == null) return; // Can't compare if the old state is null
 
-                if (beforeUser.DisplayName != afterUser.DisplayName) // Check if the name changed
+                if (beforeUser.DisplayName != after.DisplayName) // Check if the name changed
                 {
-                    string logMessageText = $"User {beforeUser.Username} changed their name to {afterUser.DisplayName}";
+                    string logMessageText = $"User {beforeUser.Username} changed their name to {after.DisplayName}";
                     var logMessage = new LogMessage(LogSeverity.Info, "NameChange", logMessageText);
-                    await LogToGuildAsync(logMessage, afterUser.Guild);
+                    await LogToGuildAsync(logMessage, after.Guild);
                 }
             }
 

@@ -103,8 +103,8 @@ namespace DiscordBot
         }
         private async Task ReadyAsync()
         {
-            var loggingChannel = _client.GetChannel(1282371700113276940) as ITextChannel;
-            if (loggingChannel == null)
+            var statusChannel = _client.GetChannel(1282371700113276940) as ITextChannel;
+            if (statusChannel == null)
             {
                 var guild = _client.GetGuild(1282020081903206522);
                 if (guild != null)
@@ -126,7 +126,7 @@ namespace DiscordBot
             }
             else
             {
-                await loggingChannel.ModifyAsync(x => x.Name = "bot online✔");
+                await statusChannel.ModifyAsync(x => x.Name = "bot online✔");
                 await Log(new LogMessage(LogSeverity.Info, "Bot", "Bot is now connected and ready."));
             }
         }
@@ -298,10 +298,10 @@ namespace DiscordBot
                         return;
                     }
 
-                    var loggingChannel = _program._client.GetChannel(1282371700113276940) as ITextChannel;
-                    if (loggingChannel != null)
+                    var statusChannel = _program._client.GetChannel(1282371700113276940) as ITextChannel;
+                    if (statusChannel != null)
                     {
-                        await loggingChannel.ModifyAsync(x => x.Name = "bot offline❌");
+                        await statusChannel.ModifyAsync(x => x.Name = "bot offline❌");
                     }
                 }
 
